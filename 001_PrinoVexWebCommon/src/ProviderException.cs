@@ -1,0 +1,33 @@
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+
+namespace PrinoVex.Web.Common
+{
+    /// <summary>
+    /// MissingClaims has a private setter, so it stays null unless set inside this class.
+    /// </summary>
+    public class InsufficientClaimsException : ProviderException
+    {
+        public List<string> MissingClaims
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get;
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            private set;
+        }
+    }
+
+    /// <summary>
+    /// EmailID can only be set inside this class.
+    /// </summary>
+    public class NotAnAdminException : ProviderException
+    {
+        public string EmailID
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get;
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            private set;
+        }
+    }
+}
