@@ -425,6 +425,25 @@ namespace PrinoVex.Web.Google
                 }
             }
         }
+        public override FolderItem ReadFolder(ProviderSelect ProviderSelect)
+        {
+            try
+            {
+                CalendarListEntry calendarEntry = GoogleHelper.InvokeApiCall(() => CalendarService.CalendarList.Get(ProviderSelect.ItemID).Execute(), this);
+                return new FolderItem(UserEmailID, calendarEntry)
+                {
+                    ItemID = calendarEntry.Id,
+                    Path = calendarEntry.Summary,
+                    ItemName = calendarEntry.Summary,
+                    FolderType = FolderType.Calendar
+                };
+            }
+            catch (Exception ex)
+            {
+                throw new ProviderException("Error reading calendar folder", new Error(ErrorCode.ZP50000, ex));
+            }
+        }
+
         public override IPageIterator<FolderItem> ReadFolder(ProviderQuery ProviderQuery)
         {
             FolderIterator folderIterator = new FolderIterator(this);

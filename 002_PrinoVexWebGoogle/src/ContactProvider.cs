@@ -366,6 +366,20 @@ namespace PrinoVex.Web.Google {
 
         }
 
+        public override FolderItem ReadFolder(ProviderSelect ProviderSelect) {
+            try {
+                Uri GroupURI = new Uri(ProviderSelect.ItemID.Replace("http:", "https:"));
+                Group SourceGroup = GoogleHelper.InvokeApiCall(() => ContactRequestObj.Retrieve<Group>(GroupURI), this);
+                return new FolderItem(UserEmailID, SourceGroup) {
+                    ItemID = SourceGroup.Id,
+                    Path = SourceGroup.Title,
+                    ItemName = SourceGroup.Title,
+                    FolderType = FolderType.Contacts,
+                    ParentItemID = "ROOT",
+                };
+            } catch (Exception ex) { throw new ProviderException("Error reading contact folder", new Error(ErrorCode.Generic_Error_Code, ex)); }
+        }
+
         public override IPageIterator<FolderItem> ReadFolder(ProviderQuery ProviderQuery) {
             FolderIterator FlrIterator = new FolderIterator(this);
             FlrIterator.Initialize(ProviderQuery);

@@ -1,4 +1,5 @@
 using PrinoVex.Web.Common;
+using System.Collections.Generic;
 
 namespace PrinoVex.Web.Google
 {
@@ -11,6 +12,20 @@ namespace PrinoVex.Web.Google
         protected GoogleBaseProvider()
             : base()
         {
+        }
+
+        /// <summary>
+        /// Writes each item through Write(T); the written items are keyed by each source item's
+        /// ItemID.
+        /// </summary>
+        public override Dictionary<string, T> Write(List<T> Items)
+        {
+            Dictionary<string, T> WrittenItems = new Dictionary<string, T>();
+            foreach (T Item in Items)
+            {
+                WrittenItems[Item.ItemID] = Write(Item);
+            }
+            return WrittenItems;
         }
     }
 }

@@ -451,7 +451,7 @@ namespace PrinoVex.Web.Google
                 }
             } while (DoRetry && retryleft <= 5);
             if (ErrorObj != null)
-                throw new ProviderException(ErrorCode.ServiceLimitsReached_Code60000.ToString(), ErrorObj);
+                throw new ProviderException(ErrorCode.APIInvokeFailed.ToString(), ErrorObj);
 
             return default(TResult);
       }

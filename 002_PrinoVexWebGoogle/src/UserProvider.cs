@@ -70,6 +70,7 @@ namespace PrinoVex.Web.Google
                         // FirstName and LastName null.
                         Page = UsersList.UsersValue.Select(user => new UserItem(user.PrimaryEmail, user)
                         {
+                            ItemID = user.PrimaryEmail,
                             FirstName = user.Name?.GivenName,
                             LastName = user.Name?.FamilyName
                         }).ToList();
@@ -141,7 +142,7 @@ namespace PrinoVex.Web.Google
                 {
                     // Null comes back only if the helper returns no user; other failures are
                     // wrapped in a ProviderException.
-                    return new UserItem(User.PrimaryEmail, User);
+                    return new UserItem(User.PrimaryEmail, User) { ItemID = User.PrimaryEmail };
                 }
 
                 return null;
