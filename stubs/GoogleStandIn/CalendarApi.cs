@@ -171,7 +171,10 @@ public static class CalendarApi
         body["id"] = id ?? state.NewId("e");
         body["kind"] = "calendar#event";
         body["status"] ??= "confirmed";
-        body["organizer"] ??= new JsonObject { ["email"] = calendar.Owner };
+        if ((string)body["organizer"]?["email"] == null)
+        {
+            body["organizer"] = new JsonObject { ["email"] = calendar.Owner };
+        }
         body["updated"] = Google.Now();
         if (!supportsAttachments)
         {

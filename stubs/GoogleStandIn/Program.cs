@@ -13,7 +13,10 @@ var builder = WebApplication.CreateBuilder();
 builder.Logging.SetMinimumLevel(LogLevel.Error);
 X509Certificate2 certificate = X509Certificate2.CreateFromPemFile(args[0], args[1]);
 builder.WebHost.ConfigureKestrel(o => o.Listen(IPAddress.Loopback, 443, l => l.UseHttps(certificate)));
+// The Google.Apis core sends its JSON bodies gzipped.
+builder.Services.AddRequestDecompression();
 var app = builder.Build();
+app.UseRequestDecompression();
 var state = new State(JsonNode.Parse(File.ReadAllText(args[2])));
 
 // Every call but the token exchange acts as the user its bearer token was handed out to.
