@@ -368,6 +368,7 @@ namespace PrinoVex.Web.Common
 
                 case FilterType.Microsoft:
                 case FilterType.Google:
+                case FilterType.PreFix:
                     {
                         if (Filters != null && Filters.Count > 0)
                         {
@@ -429,6 +430,7 @@ namespace PrinoVex.Web.Common
             {
                 case FilterType.Basic:
                 case FilterType.Google:
+                case FilterType.PreFix:
                     switch(Operator)
                     {
                         case Operators.Equal: return "=";

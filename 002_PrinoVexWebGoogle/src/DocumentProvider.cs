@@ -967,7 +967,7 @@ namespace PrinoVex.Web.Google
                     ProviderQuery.DateTimeFormate = "`yyyy-MM-ddTHH:mm:ss`";
                     ProviderQuery.DateFieldName = "modifiedTime";
                     string Query = ProviderQuery.GetQuery(null, FilterType.PreFix);
-                    Query = Query.Replace("`", "'");
+                    Query = Query?.Replace("`", "'");
                     if (string.IsNullOrEmpty(Query))
                     {
                         // Native types that cannot be exported (forms, sites, scripts and similar)

@@ -33,7 +33,7 @@ public static class DriveApi
     {
         Func<EndpointFilterInvocationContext, EndpointFilterDelegate, ValueTask<object>> filter = (context, next) =>
         {
-            if (!Google.Caller(context.HttpContext).Drive)
+            if (Google.Caller(context.HttpContext) is SeedUser user && !user.Drive)
             {
                 return ValueTask.FromResult<object>(Google.Error(403, "The user does not have Drive enabled.", "forbidden"));
             }
@@ -305,6 +305,11 @@ public static class DriveApi
             {
                 ["kind"] = "drive#permission", ["id"] = state.NewId("p"), ["type"] = "user", ["role"] = "owner", ["emailAddress"] = user.Email
             });
+        }
+        // A new file takes on the sharing of the folder it is created in.
+        foreach (DriveFile parentFile in parents.Select(p => Files.GetValueOrDefault((string)p)).Where(p => p != null))
+        {
+            file.Permissions.AddRange(parentFile.Permissions.Where(p => (string)p["role"] != "owner").Select(p => p.DeepClone().AsObject()));
         }
         Files[id] = file;
         return Results.Json(ToJson(state, file, user));

@@ -19,10 +19,11 @@ var app = builder.Build();
 app.UseRequestDecompression();
 var state = new State(JsonNode.Parse(File.ReadAllText(args[2])));
 
-// Every call but the token exchange acts as the user its bearer token was handed out to.
+// Every call but the token exchange acts as the user its bearer token was handed out to. The
+// pieces sent to an upload session's address need no token: the session is the credential.
 app.Use(async (context, next) =>
 {
-    if (context.Request.Path != "/token")
+    if (context.Request.Path != "/token" && !context.Request.Query.ContainsKey("upload_id"))
     {
         string header = context.Request.Headers.Authorization.ToString();
         string token = header.StartsWith("Bearer ") ? header.Substring(7).Trim() : null;
@@ -113,7 +114,7 @@ public static class Google
         return Results.Json(new { error = new { code, message, errors = new[] { new { message, domain, reason } } } }, statusCode: code);
     }
 
-    public static SeedUser Caller(HttpContext context) => (SeedUser)context.Items["user"];
+    public static SeedUser Caller(HttpContext context) => context.Items["user"] as SeedUser;
 
     /// <summary>
     /// 'me' and 'default' name the caller; so does the caller's own address.
