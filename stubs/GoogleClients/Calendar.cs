@@ -80,9 +80,13 @@ namespace Google.Apis.Calendar.v3
             public virtual string EventId { get; private set; }
         }
 
-        public class ImportRequest : RestRequest<Data.Event>
+        /// <summary>
+        /// A write of one event into a calendar: import keeps the event's iCalUID, insert makes a
+        /// new one.
+        /// </summary>
+        public abstract class WriteRequest : RestRequest<Data.Event>
         {
-            public ImportRequest(IClientService service, Data.Event body, string calendarId) : base(service, "POST", "calendars/{calendarId}/events/import", body)
+            protected WriteRequest(IClientService service, Data.Event body, string calendarId, string path) : base(service, "POST", path, body)
             {
                 CalendarId = calendarId;
             }
@@ -97,21 +101,16 @@ namespace Google.Apis.Calendar.v3
             public virtual int? ConferenceDataVersion { get; set; }
         }
 
-        public class InsertRequest : RestRequest<Data.Event>
+        public class ImportRequest : WriteRequest
         {
-            public InsertRequest(IClientService service, Data.Event body, string calendarId) : base(service, "POST", "calendars/{calendarId}/events", body)
-            {
-                CalendarId = calendarId;
-            }
+            public ImportRequest(IClientService service, Data.Event body, string calendarId)
+                : base(service, body, calendarId, "calendars/{calendarId}/events/import") { }
+        }
 
-            [RequestParameter("calendarId", RequestParameterType.Path)]
-            public virtual string CalendarId { get; private set; }
-
-            [RequestParameter("supportsAttachments", RequestParameterType.Query)]
-            public virtual bool? SupportsAttachments { get; set; }
-
-            [RequestParameter("conferenceDataVersion", RequestParameterType.Query)]
-            public virtual int? ConferenceDataVersion { get; set; }
+        public class InsertRequest : WriteRequest
+        {
+            public InsertRequest(IClientService service, Data.Event body, string calendarId)
+                : base(service, body, calendarId, "calendars/{calendarId}/events") { }
         }
     }
 
