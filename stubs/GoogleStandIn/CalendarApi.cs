@@ -17,17 +17,8 @@ public static class CalendarApi
 
     public static void Map(WebApplication app, State state)
     {
-        var api = app.MapGroup("/calendar/v3").AddEndpointFilter(async (context, next) =>
-        {
-            if (!Google.Caller(context.HttpContext).Calendar)
-            {
-                return Google.Error(403, "Calendar service is not enabled for this user.", "forbidden");
-            }
-            lock (state)
-            {
-                return next(context).AsTask().Result;
-            }
-        });
+        var api = app.MapGroup("/calendar/v3").AddEndpointFilter((context, next) => Google.Guarded(state, context, next,
+            Google.Caller(context.HttpContext).Calendar ? null : Google.Error(403, "Calendar service is not enabled for this user.", "forbidden")));
 
         api.MapGet("/users/me/calendarList", (HttpContext context, int? maxResults, string pageToken) =>
         {

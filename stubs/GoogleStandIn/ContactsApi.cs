@@ -21,17 +21,12 @@ public static class ContactsApi
 
     public static void Map(WebApplication app, State state)
     {
-        var api = app.MapGroup("/m8/feeds/{kind:regex(^(contacts|groups)$)}/{user}").AddEndpointFilter((context, next) =>
-        {
-            if (!Google.IsCaller(context.HttpContext, (string)context.HttpContext.Request.RouteValues["user"]))
-            {
-                return ValueTask.FromResult<object>(Results.Text("Cannot request contacts belonging to another user", statusCode: 403));
-            }
-            lock (state)
-            {
-                return ValueTask.FromResult(next(context).AsTask().Result);
-            }
-        });
+        // Only the caller's own feeds ('default' or the caller's address) are answered.
+        Func<EndpointFilterInvocationContext, EndpointFilterDelegate, ValueTask<object>> ownFeedOnly = (context, next) => Google.Guarded(state, context, next,
+            Google.IsCaller(context.HttpContext, (string)context.HttpContext.Request.RouteValues["user"])
+                ? null : Results.Text("Cannot request contacts belonging to another user", statusCode: 403));
+
+        var api = app.MapGroup("/m8/feeds/{kind:regex(^(contacts|groups)$)}/{user}").AddEndpointFilter(ownFeedOnly);
 
         api.MapGet("/full", (HttpContext context, string kind, string user) =>
         {
@@ -75,17 +70,7 @@ public static class ContactsApi
             return entry == null ? Results.Text("Contact not found.", statusCode: 404) : Atomic(ToXml(context, kind, entry));
         });
 
-        var photos = app.MapGroup("/m8/feeds/photos/media/{user}/{id}").AddEndpointFilter((context, next) =>
-        {
-            if (!Google.IsCaller(context.HttpContext, (string)context.HttpContext.Request.RouteValues["user"]))
-            {
-                return ValueTask.FromResult<object>(Results.Text("Cannot request contacts belonging to another user", statusCode: 403));
-            }
-            lock (state)
-            {
-                return ValueTask.FromResult(next(context).AsTask().Result);
-            }
-        });
+        var photos = app.MapGroup("/m8/feeds/photos/media/{user}/{id}").AddEndpointFilter(ownFeedOnly);
 
         photos.MapGet("", (HttpContext context, string id) =>
         {

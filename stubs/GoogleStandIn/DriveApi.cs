@@ -31,19 +31,10 @@ public static class DriveApi
 
     public static void Map(WebApplication app, State state)
     {
-        Func<EndpointFilterInvocationContext, EndpointFilterDelegate, ValueTask<object>> filter = (context, next) =>
-        {
-            if (Google.Caller(context.HttpContext) is SeedUser user && !user.Drive)
-            {
-                return ValueTask.FromResult<object>(Google.Error(403, "The user does not have Drive enabled.", "forbidden"));
-            }
-            lock (state)
-            {
-                return ValueTask.FromResult(next(context).AsTask().Result);
-            }
-        };
-        var api = app.MapGroup("/drive/v3").AddEndpointFilter((c, n) => filter(c, n));
-        var upload = app.MapGroup("/upload/drive/v3").AddEndpointFilter((c, n) => filter(c, n));
+        Func<EndpointFilterInvocationContext, EndpointFilterDelegate, ValueTask<object>> filter = (context, next) => Google.Guarded(state, context, next,
+            Google.Caller(context.HttpContext) is SeedUser user && !user.Drive ? Google.Error(403, "The user does not have Drive enabled.", "forbidden") : null);
+        var api = app.MapGroup("/drive/v3").AddEndpointFilter(filter);
+        var upload = app.MapGroup("/upload/drive/v3").AddEndpointFilter(filter);
 
         api.MapGet("/files/{fileId}", (HttpContext context, string fileId, string alt) =>
         {

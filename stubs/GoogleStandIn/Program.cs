@@ -114,6 +114,22 @@ public static class Google
         return Results.Json(new { error = new { code, message, errors = new[] { new { message, domain, reason } } } }, statusCode: code);
     }
 
+    /// <summary>
+    /// A group's endpoint filter: answers the refusal when there is one, else runs the call with
+    /// the state locked.
+    /// </summary>
+    public static ValueTask<object> Guarded(State state, EndpointFilterInvocationContext context, EndpointFilterDelegate next, IResult refusal)
+    {
+        if (refusal != null)
+        {
+            return ValueTask.FromResult<object>(refusal);
+        }
+        lock (state)
+        {
+            return ValueTask.FromResult(next(context).AsTask().Result);
+        }
+    }
+
     public static SeedUser Caller(HttpContext context) => context.Items["user"] as SeedUser;
 
     /// <summary>
