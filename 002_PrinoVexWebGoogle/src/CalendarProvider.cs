@@ -25,10 +25,10 @@ namespace PrinoVex.Web.Google
         public CalendarService CalendarService;
         /// <summary>
         /// Compared for exact equality with the inner exception message in Write, so a change in
-        /// any character, including the CRLF line breaks and tabs, stops the conflict fallback from
+        /// any character of the client library's 409 message stops the conflict fallback from
         /// firing.
         /// </summary>
-        private readonly string ConflictEventErrorMessage = "Google.Apis.Requests.RequestError\r\nThe requested identifier already exists. [409]\r\nErrors [\r\n\tMessage[The requested identifier already exists.] Location[ - ] Reason[duplicate] Domain[global]\r\n]\r\n";
+        private readonly string ConflictEventErrorMessage = "The service calendar has thrown an exception. HttpStatusCode is Conflict. The requested identifier already exists.";
         #region Calendar Iterator
 
         /// <summary>

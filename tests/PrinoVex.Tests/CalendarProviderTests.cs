@@ -125,6 +125,22 @@ namespace PrinoVex.Tests
         }
 
         [Fact]
+        public void InsertsIntoTheOrganizersCalendarWhenTheIdentifierExists()
+        {
+            CalendarProvider Alice = SignIn(StandIn.Alice);
+            FolderItem Calendar = NewCalendar(Alice, StandIn.Alice);
+            CalendarItem First = Alice.Write(Source(StandIn.Alice, Calendar.ItemID, "2030-06-01T08:00:00Z"));
+            CalendarItem Second = Source(StandIn.Alice, Calendar.ItemID, "2030-06-02T08:00:00Z");
+            ((Event)Second.Item).Id = First.ItemID;
+            ((Event)Second.Item).Organizer = new Event.OrganizerData { Email = StandIn.Alice };
+
+            CalendarItem Written = Alice.Write(Second);
+
+            Assert.Equal(StandIn.Alice, Written.ParentItemID);
+            Assert.Equal(((Event)Second.Item).Summary, Alice.Read(new ProviderSelect(Written.ItemID) { ParentID = StandIn.Alice }).ItemName);
+        }
+
+        [Fact]
         public void WritesSeveralEventsAtOnce()
         {
             CalendarProvider Alice = SignIn(StandIn.Alice);
