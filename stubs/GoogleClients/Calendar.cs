@@ -25,6 +25,20 @@ namespace Google.Apis.Calendar.v3
         public virtual CalendarListResource CalendarList { get; }
     }
 
+    /// <summary>
+    /// A request about one calendar, named by the calendarId in its path.
+    /// </summary>
+    public abstract class CalendarRequest<TResponse> : RestRequest<TResponse>
+    {
+        protected CalendarRequest(IClientService service, string method, string path, string calendarId, object body = null) : base(service, method, path, body)
+        {
+            CalendarId = calendarId;
+        }
+
+        [RequestParameter("calendarId", RequestParameterType.Path)]
+        public virtual string CalendarId { get; private set; }
+    }
+
     public class EventsResource
     {
         private readonly IClientService service;
@@ -42,15 +56,9 @@ namespace Google.Apis.Calendar.v3
 
         public virtual InsertRequest Insert(Data.Event body, string calendarId) => new InsertRequest(service, body, calendarId);
 
-        public class ListRequest : RestRequest<Data.Events>
+        public class ListRequest : CalendarRequest<Data.Events>
         {
-            public ListRequest(IClientService service, string calendarId) : base(service, "GET", "calendars/{calendarId}/events")
-            {
-                CalendarId = calendarId;
-            }
-
-            [RequestParameter("calendarId", RequestParameterType.Path)]
-            public virtual string CalendarId { get; private set; }
+            public ListRequest(IClientService service, string calendarId) : base(service, "GET", "calendars/{calendarId}/events", calendarId) { }
 
             [RequestParameter("maxResults", RequestParameterType.Query)]
             public virtual int? MaxResults { get; set; }
@@ -65,16 +73,12 @@ namespace Google.Apis.Calendar.v3
             public virtual DateTime? TimeMax { get; set; }
         }
 
-        public class GetRequest : RestRequest<Data.Event>
+        public class GetRequest : CalendarRequest<Data.Event>
         {
-            public GetRequest(IClientService service, string calendarId, string eventId) : base(service, "GET", "calendars/{calendarId}/events/{eventId}")
+            public GetRequest(IClientService service, string calendarId, string eventId) : base(service, "GET", "calendars/{calendarId}/events/{eventId}", calendarId)
             {
-                CalendarId = calendarId;
                 EventId = eventId;
             }
-
-            [RequestParameter("calendarId", RequestParameterType.Path)]
-            public virtual string CalendarId { get; private set; }
 
             [RequestParameter("eventId", RequestParameterType.Path)]
             public virtual string EventId { get; private set; }
@@ -84,15 +88,9 @@ namespace Google.Apis.Calendar.v3
         /// A write of one event into a calendar: import keeps the event's iCalUID, insert makes a
         /// new one.
         /// </summary>
-        public abstract class WriteRequest : RestRequest<Data.Event>
+        public abstract class WriteRequest : CalendarRequest<Data.Event>
         {
-            protected WriteRequest(IClientService service, Data.Event body, string calendarId, string path) : base(service, "POST", path, body)
-            {
-                CalendarId = calendarId;
-            }
-
-            [RequestParameter("calendarId", RequestParameterType.Path)]
-            public virtual string CalendarId { get; private set; }
+            protected WriteRequest(IClientService service, Data.Event body, string calendarId, string path) : base(service, "POST", path, calendarId, body) { }
 
             [RequestParameter("supportsAttachments", RequestParameterType.Query)]
             public virtual bool? SupportsAttachments { get; set; }
@@ -127,15 +125,9 @@ namespace Google.Apis.Calendar.v3
 
         public virtual InsertRequest Insert(Data.Calendar body) => new InsertRequest(service, body);
 
-        public class GetRequest : RestRequest<Data.Calendar>
+        public class GetRequest : CalendarRequest<Data.Calendar>
         {
-            public GetRequest(IClientService service, string calendarId) : base(service, "GET", "calendars/{calendarId}")
-            {
-                CalendarId = calendarId;
-            }
-
-            [RequestParameter("calendarId", RequestParameterType.Path)]
-            public virtual string CalendarId { get; private set; }
+            public GetRequest(IClientService service, string calendarId) : base(service, "GET", "calendars/{calendarId}", calendarId) { }
         }
 
         public class InsertRequest : RestRequest<Data.Calendar>
@@ -170,26 +162,14 @@ namespace Google.Apis.Calendar.v3
             public virtual string PageToken { get; set; }
         }
 
-        public class GetRequest : RestRequest<Data.CalendarListEntry>
+        public class GetRequest : CalendarRequest<Data.CalendarListEntry>
         {
-            public GetRequest(IClientService service, string calendarId) : base(service, "GET", "users/me/calendarList/{calendarId}")
-            {
-                CalendarId = calendarId;
-            }
-
-            [RequestParameter("calendarId", RequestParameterType.Path)]
-            public virtual string CalendarId { get; private set; }
+            public GetRequest(IClientService service, string calendarId) : base(service, "GET", "users/me/calendarList/{calendarId}", calendarId) { }
         }
 
-        public class UpdateRequest : RestRequest<Data.CalendarListEntry>
+        public class UpdateRequest : CalendarRequest<Data.CalendarListEntry>
         {
-            public UpdateRequest(IClientService service, Data.CalendarListEntry body, string calendarId) : base(service, "PUT", "users/me/calendarList/{calendarId}", body)
-            {
-                CalendarId = calendarId;
-            }
-
-            [RequestParameter("calendarId", RequestParameterType.Path)]
-            public virtual string CalendarId { get; private set; }
+            public UpdateRequest(IClientService service, Data.CalendarListEntry body, string calendarId) : base(service, "PUT", "users/me/calendarList/{calendarId}", calendarId, body) { }
         }
     }
 }
