@@ -12,8 +12,7 @@ namespace PrinoVex.Web.Common
     public class EventBus : IEventBus, IDisposable
     {
         /// <summary>
-        /// A plain dictionary with no locking, so concurrent GetInstance, Subscribe or Publish
-        /// calls race.
+        /// A plain dictionary, so GetInstance takes its lock; each bus locks its own subscribers.
         /// </summary>
         private static readonly Dictionary<string, EventBus> _eventBuses = new Dictionary<string, EventBus>();
 
@@ -23,14 +22,17 @@ namespace PrinoVex.Web.Common
         /// </summary>
         public static EventBus GetInstance(string EventBusName)
         {
-            if (_eventBuses.ContainsKey(EventBusName))
+            lock (_eventBuses)
             {
-                return _eventBuses[EventBusName];
-            }
+                if (_eventBuses.ContainsKey(EventBusName))
+                {
+                    return _eventBuses[EventBusName];
+                }
 
-            var _eventbus = new EventBus();
-            _eventBuses.Add(EventBusName, _eventbus);
-            return _eventbus;
+                var _eventbus = new EventBus();
+                _eventBuses.Add(EventBusName, _eventbus);
+                return _eventbus;
+            }
         }
 
         private readonly Dictionary<Type, List<Delegate>> _subscribers;
@@ -45,59 +47,71 @@ namespace PrinoVex.Web.Common
             // A null payload is dropped silently, so no subscriber ever sees a null Payload.
             if (EventPayload == null) { return; }
 
-            // Subscribers are keyed by the exact generic type, so a handler for a base type never
-            // receives derived payloads.
-            if (!_subscribers.ContainsKey(typeof(T))) { return; }
-
-            var handlers = _subscribers[typeof(T)];
-
-            if (handlers == null || handlers.Count == 0) { return; }
-
-            // One message is shared by all handlers, so PublishedAt is the same for each of them.
-            var @event = new EventMessage<T>(EventName, EventPayload, Origin);
-
-            foreach (var handler in handlers.Select(item => item as Action<EventMessage<T>>))
+            lock (_subscribers)
             {
-                // Fire and forget: exceptions stay inside the task and Publish returns before any
-                // handler finishes.
-                Task.Factory.StartNew(() => handler?.Invoke(@event));
+                // Subscribers are keyed by the exact generic type, so a handler for a base type
+                // never receives derived payloads.
+                if (!_subscribers.ContainsKey(typeof(T))) { return; }
+
+                var handlers = _subscribers[typeof(T)];
+
+                if (handlers == null || handlers.Count == 0) { return; }
+
+                // One message is shared by all handlers, so PublishedAt is the same for each of them.
+                var @event = new EventMessage<T>(EventName, EventPayload, Origin);
+
+                foreach (var handler in handlers.Select(item => item as Action<EventMessage<T>>))
+                {
+                    // Fire and forget: exceptions stay inside the task and Publish returns before
+                    // any handler finishes.
+                    Task.Factory.StartNew(() => handler?.Invoke(@event));
+                }
             }
         }
 
         public void Subscribe<T>(Action<EventMessage<T>> EventHandler)
         {
-            var handlers = _subscribers.ContainsKey(typeof(T)) ? _subscribers[typeof(T)] : new List<Delegate>();
-
-            // Adding the same delegate twice is ignored, so it runs once per publish.
-            if (!handlers.Contains(EventHandler))
+            lock (_subscribers)
             {
-                handlers.Add(EventHandler);
-            }
+                var handlers = _subscribers.ContainsKey(typeof(T)) ? _subscribers[typeof(T)] : new List<Delegate>();
 
-            _subscribers[typeof(T)] = handlers;
+                // Adding the same delegate twice is ignored, so it runs once per publish.
+                if (!handlers.Contains(EventHandler))
+                {
+                    handlers.Add(EventHandler);
+                }
+
+                _subscribers[typeof(T)] = handlers;
+            }
         }
 
         public void Unsubscribe<T>(Action<EventMessage<T>> EventHandler)
         {
-            if (!_subscribers.ContainsKey(typeof(T))) { return; }
-
-            var handlers = _subscribers[typeof(T)];
-
-            if (handlers.Contains(EventHandler))
+            lock (_subscribers)
             {
-                handlers.Remove(EventHandler);
-            }
+                if (!_subscribers.ContainsKey(typeof(T))) { return; }
 
-            // Empty lists are dropped so Publish can return early on the missing key.
-            if (handlers.Count == 0)
-            {
-                _subscribers.Remove(typeof(T));
+                var handlers = _subscribers[typeof(T)];
+
+                if (handlers.Contains(EventHandler))
+                {
+                    handlers.Remove(EventHandler);
+                }
+
+                // Empty lists are dropped so Publish can return early on the missing key.
+                if (handlers.Count == 0)
+                {
+                    _subscribers.Remove(typeof(T));
+                }
             }
         }
 
         public void Dispose()
         {
-            _subscribers?.Clear();
+            lock (_subscribers)
+            {
+                _subscribers?.Clear();
+            }
         }
     }
 }
