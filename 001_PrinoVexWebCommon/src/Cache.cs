@@ -35,47 +35,44 @@ namespace PrinoVex.Web.Common
             // On a miss the out value is the type's default.
             Value = default(TValue);
             LinkedListNode<CacheItem<TKey, TValue>> Node;
-            if (cacheMap.TryGetValue(Key, out Node))
+            // The lock on the list guards the map too, so a node cannot be evicted between the
+            // lookup and the move.
+            lock (leastRecentlyUsedCache)
             {
-                Value = Node.Value.Value;
-                // The lock guards only the linked list; the map lookup happens before the lock is
-                // taken.
-                lock (leastRecentlyUsedCache)
+                if (cacheMap.TryGetValue(Key, out Node))
                 {
+                    Value = Node.Value.Value;
                     leastRecentlyUsedCache.Remove(Node);
                     leastRecentlyUsedCache.AddLast(Node);
+                    return true;
                 }
-                return true;
             }
             return false;
         }
 
         public void Add(TKey Key, TValue Value)
         {
-            // Eviction runs before the duplicate check, so replacing an existing key in a full
-            // cache still evicts the oldest entry, which may be a different key.
-            if (cacheMap.Count >= Capacity)
-                RemoveFirst();
-
-            // A new node is always created, so replacing a key puts the new value at the most
-            // recent position.
-            LinkedListNode<CacheItem<TKey, TValue>> Node = new LinkedListNode<CacheItem<TKey, TValue>>(new CacheItem<TKey, TValue>(Key, Value));
             lock (leastRecentlyUsedCache)
             {
+                // Only a new key evicts: replacing an existing key in a full cache frees its own
+                // place below.
+                if (cacheMap.Count >= Capacity && !cacheMap.ContainsKey(Key))
+                    RemoveFirst();
+
+                // A new node is always created, so replacing a key puts the new value at the most
+                // recent position.
+                LinkedListNode<CacheItem<TKey, TValue>> Node = new LinkedListNode<CacheItem<TKey, TValue>>(new CacheItem<TKey, TValue>(Key, Value));
                 leastRecentlyUsedCache.AddLast(Node);
-            }
-            // If the key is already present, its old node is unlinked and its map entry removed,
-            // so the later Add to the map does not throw on a duplicate key.
-            if (cacheMap.ContainsKey(Key))
-            {
-                lock (leastRecentlyUsedCache)
+                // If the key is already present, its old node is unlinked and its map entry
+                // removed, so the later Add to the map does not throw on a duplicate key.
+                if (cacheMap.ContainsKey(Key))
                 {
                     leastRecentlyUsedCache.Remove(cacheMap[Key]);
-                }
-                cacheMap.Remove(Key);
+                    cacheMap.Remove(Key);
 
+                }
+                cacheMap.Add(Key, Node);
             }
-            cacheMap.Add(Key, Node);
         }
 
         /// <summary>

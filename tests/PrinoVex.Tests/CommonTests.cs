@@ -91,6 +91,71 @@ namespace PrinoVex.Tests
             Assert.False(Seen.TryTake(out _, 300));
             Assert.Same(Bus, EventBus.GetInstance(Name));
         }
+
+        /// <summary>
+        /// Runs Work on Threads threads released together; returns what any of them threw.
+        /// </summary>
+        private static List<Exception> Together(int Threads, Action<int> Work)
+        {
+            Barrier Start = new Barrier(Threads);
+            List<Exception> Failures = new List<Exception>();
+            Thread[] Running = Enumerable.Range(0, Threads).Select(i => new Thread(() =>
+            {
+                try { Start.SignalAndWait(); Work(i); }
+                catch (Exception Ex) { lock (Failures) Failures.Add(Ex); }
+            }) { IsBackground = true }).ToArray();
+            foreach (Thread Thread in Running) Thread.Start();
+            foreach (Thread Thread in Running) Assert.True(Thread.Join(30000));
+            return Failures;
+        }
+
+        [Fact]
+        public void CacheKeepsItsEntriesUnderConcurrentUse()
+        {
+            Cache<int, int> Cache = new Cache<int, int>(4);
+            List<Exception> Failures = Together(4, Worker =>
+            {
+                Random Random = new Random(Worker);
+                for (int i = 0; i < 100000; i++)
+                {
+                    int Key = Random.Next(8);
+                    if (i % 2 == 0) Cache.Add(Key, Key * 10);
+                    else if (Cache.Retrieve(Key, out int Value) && Value != Key * 10) throw new Exception("wrong value for " + Key);
+                }
+            });
+
+            Assert.Empty(Failures);
+        }
+
+        [Fact]
+        public void BusesAndSubscriptionsHoldUnderConcurrentCalls()
+        {
+            string[] Names = Enumerable.Range(0, 200).Select(i => Guid.NewGuid().ToString()).ToArray();
+            EventBus[,] Got = new EventBus[4, Names.Length];
+            EventBus Bus = EventBus.GetInstance(Guid.NewGuid().ToString());
+            Barrier Step = new Barrier(4);
+            List<Exception> Failures = Together(4, Worker =>
+            {
+                for (int i = 0; i < Names.Length; i++)
+                {
+                    if (!Step.SignalAndWait(5000)) throw new TimeoutException("another thread stopped");
+                    Got[Worker, i] = EventBus.GetInstance(Names[i]);
+                }
+                for (int i = 0; i < 5000; i++)
+                {
+                    if (Worker == 0) { Bus.Publish("Tick", new MigrationEvent("project", default(NotificationTemplateId))); continue; }
+                    Action<EventMessage<MigrationEvent>> Handler = m => { };
+                    Bus.Subscribe(Handler);
+                    Bus.Unsubscribe(Handler);
+                }
+            });
+
+            Assert.Empty(Failures);
+            for (int i = 0; i < Names.Length; i++)
+            {
+                Assert.All(Enumerable.Range(0, 4), Worker => Assert.Same(Got[0, i], Got[Worker, i]));
+            }
+        }
     }
 
     public class QueryTests
