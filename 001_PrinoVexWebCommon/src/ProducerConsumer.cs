@@ -72,9 +72,9 @@ namespace PrinoVex.Web.Common
                 ConsumerTasks[i] = new Task(() => { });
                 ConsumerTasks[i].Start();
             }
-            // Queues a default item. For reference types this is null, which the dispatcher takes
-            // and then skips.
-            AddItem(default(T));
+            // Clears the signal as AddItem does, so WaitToFinish blocks from here on until the
+            // queue is completed and drained; no placeholder item is queued.
+            WaitToFinishManualReset.Reset();
             ProcessConsumer();
             WriteLog(default(Exception),
                      new LogInformation
@@ -122,8 +122,8 @@ namespace PrinoVex.Web.Common
                                             continue;
                                         }
                                     }
-                                    // Null items are skipped. For value types the check is always
-                                    // true, so the default item is processed too.
+                                    // Null items are skipped; for value types the check is
+                                    // always true.
                                     if (TaskToProcess != null)
                                     {
                                         ConsumerTask = new Task(() =>
