@@ -280,10 +280,9 @@ namespace PrinoVex.Web.Google
                         if (ex.InnerException?.Message == ConflictEventErrorMessage)
                         {
                             // The iCalUID already exists in the target. Clearing it and inserting
-                            // instead creates a new event in the organiser's calendar, not in
-                            // ParentItemID.
+                            // instead creates a new event in ParentItemID.
                             item.ICalUID = null;
-                            createdCalendarevent = InsertEvent(item);
+                            createdCalendarevent = InsertEvent(item, Item.ParentItemID);
                         }
                     }
                     if (ex.Message == "APIInvokeFailed")
@@ -318,7 +317,7 @@ namespace PrinoVex.Web.Google
                     {
                         ItemDateTime = Item.ItemDateTime,
                         ItemName = createdCalendarevent.Summary,
-                        ParentItemID = createdCalendarevent.Organizer?.Email,
+                        ParentItemID = Item.ParentItemID,
                         ItemID = createdCalendarevent.Id,
                     };
                 }
@@ -331,11 +330,9 @@ namespace PrinoVex.Web.Google
             }
         }
 
-        private Event InsertEvent(Event calendarEvent)
+        private Event InsertEvent(Event calendarEvent, string parentItemID)
         {
-            // Inserts into the calendar named by the organiser's email. This throws a
-            // NullReferenceException if Organizer is null.
-            var insertRequest = CalendarService.Events.Insert(calendarEvent, calendarEvent.Organizer.Email);
+            var insertRequest = CalendarService.Events.Insert(calendarEvent, parentItemID);
             insertRequest.SupportsAttachments = true;
             // ConferenceDataVersion 1 keeps conference data on the written event.
             // SupportsAttachments is needed for the attachments set above to be kept.

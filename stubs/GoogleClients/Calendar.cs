@@ -198,6 +198,9 @@ namespace Google.Apis.Calendar.v3.Data
         [JsonProperty("iCalUID")]
         public virtual string ICalUID { get; set; }
 
+        [JsonProperty("status")]
+        public virtual string Status { get; set; }
+
         [JsonProperty("organizer")]
         public virtual OrganizerData Organizer { get; set; }
 

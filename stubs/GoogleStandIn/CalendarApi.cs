@@ -129,8 +129,13 @@ public static class CalendarApi
                 return Google.Error(400, "The owner of the calendar must either be the organizer or an attendee of an event that is imported.",
                     "participantIsNeitherOrganizerNorAttendee", "calendar");
             }
-            // Importing an iCalUID the calendar already has updates that event.
+            // Importing an iCalUID the calendar already has updates that event, unless that event
+            // was deleted (cancelled): a deleted event keeps its identifiers.
             JsonObject existing = calendar.Events.FirstOrDefault(e => (string)e["iCalUID"] == (string)body["iCalUID"]);
+            if ((string)existing?["status"] == "cancelled")
+            {
+                return Google.Error(409, "The requested identifier already exists.", "duplicate");
+            }
             if (existing != null)
             {
                 body["id"] = existing["id"]?.DeepClone();

@@ -61,7 +61,7 @@ namespace PrinoVex.Tests
             FolderItem Calendar = NewCalendar(Alice, StandIn.Alice);
             foreach (string Start in new[] { "2030-01-10T09:00:00Z", "2030-01-20T09:00:00Z", "2030-02-15T09:00:00Z" })
             {
-                Alice.Write(Source(StandIn.Alice, Calendar.ItemID, Start));
+                Assert.Equal(Calendar.ItemID, Alice.Write(Source(StandIn.Alice, Calendar.ItemID, Start)).ParentItemID);
             }
 
             var Pages = StandIn.AllPages(Alice.Read(new ProviderQuery
@@ -125,19 +125,21 @@ namespace PrinoVex.Tests
         }
 
         [Fact]
-        public void InsertsIntoTheOrganizersCalendarWhenTheIdentifierExists()
+        public void InsertsIntoTheTargetCalendarWhenTheIdentifierExists()
         {
+            // The first copy is deleted (cancelled), so importing its iCalUID again is refused.
             CalendarProvider Alice = SignIn(StandIn.Alice);
             FolderItem Calendar = NewCalendar(Alice, StandIn.Alice);
-            CalendarItem First = Alice.Write(Source(StandIn.Alice, Calendar.ItemID, "2030-06-01T08:00:00Z"));
+            CalendarItem First = Source(StandIn.Alice, Calendar.ItemID, "2030-06-01T08:00:00Z");
+            ((Event)First.Item).Status = "cancelled";
+            Alice.Write(First);
             CalendarItem Second = Source(StandIn.Alice, Calendar.ItemID, "2030-06-02T08:00:00Z");
-            ((Event)Second.Item).Id = First.ItemID;
-            ((Event)Second.Item).Organizer = new Event.OrganizerData { Email = StandIn.Alice };
+            ((Event)Second.Item).ICalUID = ((Event)First.Item).ICalUID;
 
             CalendarItem Written = Alice.Write(Second);
 
-            Assert.Equal(StandIn.Alice, Written.ParentItemID);
-            Assert.Equal(((Event)Second.Item).Summary, Alice.Read(new ProviderSelect(Written.ItemID) { ParentID = StandIn.Alice }).ItemName);
+            Assert.Equal(Calendar.ItemID, Written.ParentItemID);
+            Assert.Equal(((Event)Second.Item).Summary, Alice.Read(new ProviderSelect(Written.ItemID) { ParentID = Calendar.ItemID }).ItemName);
         }
 
         [Fact]
