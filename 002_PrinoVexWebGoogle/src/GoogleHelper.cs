@@ -339,6 +339,9 @@ namespace PrinoVex.Web.Google
                 catch (OperationCanceledException Ex2)
                 {
                     Logger.Error("InvokeApiCall :- OperationCanceledException :-" + Ex2.ToString());
+                    // Recorded and retried like the other cancelled requests below.
+                    ErrorObj = new Error(ErrorCode.RetryingFailedReqCancelled_Code10027, Ex2);
+                    DoRetry = "EmailProvider" != GetContextType(ContextObject);
                     continue;
                 }
                 catch (global::Google.GoogleApiException PEx1)
@@ -393,9 +396,11 @@ namespace PrinoVex.Web.Google
                     else
                     {
                         // An error code is mapped only when a real HTTP response exists; otherwise
-                        // ErrorObj keeps the value from an earlier attempt.
+                        // the error is recorded as unhandled and DoRetry keeps its earlier value.
                         if (ex2.Response is HttpWebResponse)
                             ErrorObj = GetErrorCodeObject(ex2, ref DoRetry, ContextObject, retryleft);
+                        else
+                            ErrorObj = new Error(ErrorCode.UnhandledException_Code50000, ex2);
 
                         if (status != null && ErrorObj != null)
                             ErrorObj.HTTPErrorCode = (int)status;

@@ -1,8 +1,11 @@
 using System;
+using System.Net;
+using System.Threading.Tasks;
 using Google.Apis.Calendar.v3.Data;
 using PrinoVex.Web.Common;
 using PrinoVex.Web.Google;
 using Xunit;
+using File = Google.Apis.Drive.v3.Data.File;
 
 namespace PrinoVex.Tests
 {
@@ -53,6 +56,20 @@ namespace PrinoVex.Tests
             Assert.Equal(409, Conflict.HTTPErrorCode);
             Assert.Equal(1, BadRequestCalls);
             Assert.Equal(ErrorCode.BadRequest_Code10002, BadRequest.ErrorCode);
+        }
+
+        [Fact]
+        public void FailuresWithoutAnAnswerAreRaised()
+        {
+            DocumentProvider Context = new DocumentProvider();
+
+            Error TimedOut = Refused<File>(() => throw new WebException("The operation has timed out.", WebExceptionStatus.Timeout), Context, out int TimedOutCalls);
+            Error Cancelled = Refused<File>(() => throw new TaskCanceledException("The request was canceled."), Context, out int CancelledCalls);
+
+            Assert.Equal(1, TimedOutCalls);
+            Assert.Equal(ErrorCode.UnhandledException_Code50000, TimedOut.ErrorCode);
+            Assert.Equal(5, CancelledCalls);
+            Assert.Equal(ErrorCode.RetryingFailedReqCancelled_Code10027, Cancelled.ErrorCode);
         }
 
         [Fact]
