@@ -92,10 +92,12 @@ namespace PrinoVex.Web.Google
                         {
                             return this.DriveServiceObj.Files.Export(DocumentID, MimeType);
                         }, this);
-                        GoogleHelper.InvokeApiCall(() =>
+                        var progress = GoogleHelper.InvokeApiCall(() =>
                         {
                             return f_request.DownloadWithStatus(downloadStrem);
                         }, this);
+                        // A failed download is reported in the status, not thrown.
+                        if (progress.Exception != null) throw progress.Exception;
                         FileData = downloadStrem.ToArray();
                         downloadStrem.Flush();
                         downloadStrem.Close();
@@ -108,10 +110,11 @@ namespace PrinoVex.Web.Google
 
                     using (MemoryStream downloadStrem = new MemoryStream())
                     {
-                        GoogleHelper.InvokeApiCall(() =>
+                        var progress = GoogleHelper.InvokeApiCall(() =>
                         {
                             return getReq.DownloadWithStatus(downloadStrem);
                         }, this);
+                        if (progress.Exception != null) throw progress.Exception;
 
                         FileData = downloadStrem.ToArray();
                         downloadStrem.Flush();
@@ -362,11 +365,9 @@ namespace PrinoVex.Web.Google
                             }
                             else
                             {
-                                // With no source permissions, only the first non-owner permission
-                                // is removed before returning. Any error from that removal is not
-                                // added to Errorlist.
+                                // With no source permissions, every non-owner permission is
+                                // removed.
                                 errorobj = RemovePermission(ref DestinationFile, destpermissionObj);
-                                return;
                             }
                             if (errorobj != null)
                             {
@@ -646,7 +647,7 @@ namespace PrinoVex.Web.Google
                         ItemID = sourceFile.Id,
                         FolderType = FolderType.Document,
                         IsPartialData = false,
-                        IsSharedDriveItem = (sourceFile.TeamDriveId != null) ? true : false,
+                        IsSharedDriveItem = (sourceFile.DriveId != null) ? true : false,
                         ItemCreatedDateTime = sourceFile.CreatedTime ?? DateTime.MinValue,
                         ItemDateTime = sourceFile.ModifiedTime ?? DateTime.MinValue,
                         ParentItemID = sourceFile.Parents?[0],
@@ -1217,12 +1218,15 @@ namespace PrinoVex.Web.Google
                 {
                     using (MemoryStream downloadStrem = new MemoryStream())
                     {
+                        global::Google.Apis.Download.IDownloadProgress progress = null;
                         byte[] data = GoogleHelper.InvokeApiCall(() =>
                         {
-                            this.DriveServiceObj.Files.Export(DocumentItem.ItemID, DocumentItem.MimeType)
-                                .Download(downloadStrem);
+                            progress = this.DriveServiceObj.Files.Export(DocumentItem.ItemID, DocumentItem.MimeType)
+                                .DownloadWithStatus(downloadStrem);
                             return downloadStrem.ToArray();
                         }, this);
+                        // A failed download is reported in the progress, not thrown.
+                        if (progress.Exception != null) throw progress.Exception;
 
                         if (data != null && data.Length > 0)
                         {
@@ -1254,11 +1258,13 @@ namespace PrinoVex.Web.Google
                     {
                         try
                         {
+                            global::Google.Apis.Download.IDownloadProgress progress = null;
                             ChunkData.FileData = GoogleHelper.InvokeApiCall(() =>
                             {
-                                getReq.Download(downloadStrem);
+                                progress = getReq.DownloadWithStatus(downloadStrem);
                                 return downloadStrem.ToArray();
                             }, this);
+                            if (progress.Exception != null) throw progress.Exception;
                             ChunkData.StartOffset = 0;
                             ChunkData.EndOffset = ChunkData.FileData.Length - 1;
                             downloadStrem.Flush();

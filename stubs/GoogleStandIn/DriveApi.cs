@@ -36,7 +36,7 @@ public static class DriveApi
         var api = app.MapGroup("/drive/v3").AddEndpointFilter(filter);
         var upload = app.MapGroup("/upload/drive/v3").AddEndpointFilter(filter);
 
-        api.MapGet("/files/{fileId}", (HttpContext context, string fileId, string alt) =>
+        api.MapGet("/files/{fileId}", (HttpContext context, string fileId, string alt, string fields) =>
         {
             SeedUser user = Google.Caller(context);
             DriveFile file = Find(state, user, fileId);
@@ -46,7 +46,7 @@ public static class DriveApi
             }
             if (alt != "media")
             {
-                return Results.Json(ToJson(state, file, user));
+                return Results.Json(Select(ToJson(state, file, user), fields));
             }
             if (((string)file.Meta["mimeType"]).StartsWith("application/vnd.google-apps."))
             {
@@ -330,6 +330,19 @@ public static class DriveApi
             json["webContentLink"] = "https://drive.google.com/uc?id=" + id + "&export=download";
         }
         json["webViewLink"] = "https://drive.google.com/file/d/" + id + "/view";
+        return json;
+    }
+
+    /// <summary>
+    /// Only the top-level fields a fields parameter names, as Google answers; all without one.
+    /// </summary>
+    private static JsonObject Select(JsonObject json, string fields)
+    {
+        string[] names = fields?.Split(',').Select(f => f.Split('(')[0].Trim()).ToArray();
+        foreach (string key in json.Select(p => p.Key).Where(k => names != null && !names.Contains(k)).ToList())
+        {
+            json.Remove(key);
+        }
         return json;
     }
 

@@ -54,6 +54,19 @@ namespace PrinoVex.Tests
         }
 
         [Fact]
+        public void FailedDownloadsAreNotReturnedAsData()
+        {
+            // The file is gone (deleted after it was listed), so Drive answers 404.
+            DocumentProvider Alice = SignIn(StandIn.Alice);
+            DocumentItem Gone = Alice.Read(new ProviderSelect(WriteFile(Alice, StandIn.Alice, "gone soon").ItemID));
+            Alice.DriveServiceObj.Files.Delete(Gone.ItemID).Execute();
+            ChunkData Chunk = new ChunkData(1024, Gone.SizeEstimate);
+
+            Assert.Throws<ProviderException>(() => Alice.ReadSamllFileData(Gone.ItemID, null));
+            Assert.Throws<ProviderException>(() => Alice.ReadChunk(Gone, ref Chunk));
+        }
+
+        [Fact]
         public void ListsOwnFilesPageByPageWithAndWithoutAWindow()
         {
             // Carol's Drive is written by this test alone.
@@ -187,9 +200,13 @@ namespace PrinoVex.Tests
                 }
             });
 
+            // A source with no sharing drops every inherited one.
+            DocumentItem Private = WriteFile(Bob, StandIn.Bob, "private", new File { Parents = new List<string> { Shared.ItemID } });
+
             var Permissions = ((File)Bob.Read(new ProviderSelect(Written.ItemID)).Item).Permissions.ToDictionary(p => p.EmailAddress, p => p.Role);
             Assert.Equal(new Dictionary<string, string> { [StandIn.Bob] = "owner", [StandIn.Carol] = "reader", [StandIn.Dave] = "writer" }, Permissions);
             Assert.Empty(Written.WarningErrors);
+            Assert.Equal(new[] { StandIn.Bob }, ((File)Bob.Read(new ProviderSelect(Private.ItemID)).Item).Permissions.Select(p => p.EmailAddress));
         }
 
         [Fact]
