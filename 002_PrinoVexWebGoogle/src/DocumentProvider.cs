@@ -1024,8 +1024,7 @@ namespace PrinoVex.Web.Google
 
         /// <summary>
         /// Sets only the modified time on a file. If the update fails, the error is returned
-        /// through Errorobj, and the returned object is the bare File holding just that time, not
-        /// null.
+        /// through Errorobj and the method returns null.
         /// </summary>
         private File SetDateTimeToFile(string newDestinationDriveID, DateTime modifiedTime, string fileID, out Error Errorobj)
         {
@@ -1048,6 +1047,7 @@ namespace PrinoVex.Web.Google
             catch (Exception e)
             {
                 Errorobj = new Error(PrinoVex.Web.Common.ErrorCode.GeneralError, new ProviderException("Error SetDateTimeToFile", new Error(PrinoVex.Web.Common.ErrorCode.GeneralError, e)));
+                retDestDoc = null;
             }
             return retDestDoc;
         }
@@ -1095,11 +1095,11 @@ namespace PrinoVex.Web.Google
                             if (Response.ModifiedTime != null)
                             {
                                 var ResponseTmp = SetDateTimeToFile(Response.DriveId, Response.ModifiedTime ?? DateTime.Now, Response.Id, out SetFileTimeError);
-                                // SetDateTimeToFile never returns null, so this warning path does
-                                // not run; on failure the bare object replaces Response.
+                                // On failure the created folder is kept and the error becomes a
+                                // warning on the caller's item.
                                 if (ResponseTmp == null)
                                 {
-                                    Helper.AddWarningErrortoItem(returnDocumentItem, SetFileTimeError);
+                                    Helper.AddWarningErrortoItem(Item, SetFileTimeError);
                                 }
                                 else
                                 {
