@@ -512,7 +512,7 @@ namespace PrinoVex.Web.Google
         /// <summary>
         /// Opens a resumable upload session with an empty PATCH and returns the session URL from
         /// the Location header. It makes up to three attempts, about 320 to 400 ms apart, and
-        /// returns null if no attempt gives a URL.
+        /// returns null if no attempt gives a URL; if the last attempt throws, that is thrown.
         /// </summary>
         private string InitiateResumeRequest(string p_RequestUri)
         {
@@ -536,7 +536,7 @@ namespace PrinoVex.Web.Google
                             {
 
                             }
-                            HttpWebResponse resp = (HttpWebResponse)http_Request.GetResponse();
+                            using HttpWebResponse resp = (HttpWebResponse)http_Request.GetResponse();
                             // Only a 200 reply carries a usable Location. Any other status leaves
                             // UploadUrl null, which leads to a retry.
                             if (resp.StatusCode == HttpStatusCode.OK)
@@ -554,7 +554,8 @@ namespace PrinoVex.Web.Google
                     }
                     catch (Exception ex)
                     {
-                        if (RetryCount <= 0)
+                        // The last attempt's exception is thrown.
+                        if (RetryCount <= 1)
                         {
                             throw ex;
                         }
@@ -1202,6 +1203,7 @@ namespace PrinoVex.Web.Google
 
                                 }
                             }
+                            webResponse.Close();
                             webRequest = null;
                             webResponse = null;
                             writeStream = null;
@@ -1211,6 +1213,7 @@ namespace PrinoVex.Web.Google
                     }
                     catch (Exception ex)
                     {
+                        webResponse?.Close();
                         throw new ProviderException("Error read document chunck", new Error(ErrorCode.GeneralError, ex));
                     }
                 }
