@@ -255,11 +255,9 @@ namespace PrinoVex.Web.Google {
 
 
                 } catch (Exception ex) {
-                    // Only a failed-request message while the network is up is rethrown. Any other
-                    // error is swallowed, returns the empty list and ends paging through the
-                    // finally block.
-                    if (ex.Message.Contains("Execution of request failed:") && NetworkInterface.GetIsNetworkAvailable() == true)
-                        throw new ProviderException("Error getting contact folder iterator", new Error(ErrorCode.Generic_Error_Code, ex));
+                    // Every error is rethrown, so a failed page is not taken for the end of the
+                    // groups; the finally block still ends paging.
+                    throw new ProviderException("Error getting contact folder iterator", new Error(ErrorCode.Generic_Error_Code, ex));
                 } finally {
                     if (ToReturnFolderItemList != null && ToReturnFolderItemList.Count == 0) {
                         NextFldPage = false;
@@ -392,9 +390,8 @@ namespace PrinoVex.Web.Google {
             try {
                 Group SourceGroup = (Group)Item.Item;
 
-                // Destination groups are loaded once and cached for the provider's lifetime.
-                // Groups created later are not added, so the same title written twice before a
-                // reload is inserted twice. An empty account reloads on every call.
+                // Destination groups are loaded once and cached for the provider's lifetime; groups
+                // created here are added to it. An empty cache is loaded again on every call.
                 if (DestinationFolders == null || DestinationFolders.Count == 0) {
                     DestinationFolders = new List<FolderItem>();
                     var pageIterator = ReadFolder(new ProviderQuery() { PageSize = 500 });
@@ -406,6 +403,7 @@ namespace PrinoVex.Web.Google {
                 var DuplicateFolder = DestinationFolders.Where(item => item.Path == SourceGroup.Title).FirstOrDefault();
                 if (DuplicateFolder == null) {
                     DestinationGroup = GoogleHelper.InvokeApiCall(() => ContactRequestObj.Insert<Group>(new Uri("https://www.google.com/m8/feeds/groups/default/full"), SourceGroup), this);
+                    if (DestinationGroup != null) { DestinationFolders.Add(new FolderItem(UserEmailID, DestinationGroup) { ItemID = DestinationGroup.Id, Path = DestinationGroup.Title }); }
                 } else { DestinationGroup = (Group)DuplicateFolder.Item;}
                 // Null when the insert returned nothing.
                 if (DestinationGroup == null) { return null; }
