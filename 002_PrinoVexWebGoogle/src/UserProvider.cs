@@ -334,8 +334,9 @@ namespace PrinoVex.Web.Google
                 // without a null check.
                 AppMetaDataObj = new AppMetaData();
                 // Each probe rebuilds its service from the current credential, which
-                // GetUserMetaData has just switched to the checked user.
+                // GetUserMetaData has just switched to the checked user, disposing the one before.
                 base.Initialize();
+                GmailServiceObj?.Dispose();
                 GmailServiceObj = new GmailService(new global::Google.Apis.Services.BaseClientService.Initializer()
                 {
                     ApplicationName = Authenticator.AuthenticationConfig.ApplicationName,
@@ -362,6 +363,7 @@ namespace PrinoVex.Web.Google
             {
                 AppMetaDataObj = new AppMetaData();
                 base.Initialize();
+                DriveServiceObj?.Dispose();
                 DriveServiceObj = new global::Google.Apis.Drive.v3.DriveService(new global::Google.Apis.Services.BaseClientService.Initializer()
                 {
                     ApplicationName = Authenticator.AuthenticationConfig.ApplicationName,
@@ -388,6 +390,7 @@ namespace PrinoVex.Web.Google
             {
                 AppMetaDataObj = new AppMetaData();
                 base.Initialize();
+                CalendarService?.Dispose();
                 CalendarService = new global::Google.Apis.Calendar.v3.CalendarService(new global::Google.Apis.Services.BaseClientService.Initializer()
                 {
                     ApplicationName = Authenticator.AuthenticationConfig.ApplicationName,
