@@ -183,9 +183,8 @@ namespace PrinoVex.Web.Google
                     // offset is dropped. If there is no 'T', IndexOf gives -1 and only the first 8
                     // characters are kept.
                     x = x.Substring(0, x.IndexOf('T') + 9);
-                    // Replaces the 'T' with a NUL character before Convert.ToDateTime parses the
-                    // string.
-                    x = x.Replace('T', Convert.ToChar(0));
+                    // Replaces the 'T' with a space before Convert.ToDateTime parses the string.
+                    x = x.Replace('T', ' ');
                     ret.ItemDateTime = Convert.ToDateTime(x);
                 }
                 if (ret.ItemDateTime == DateTime.MinValue && item.Start.Date != null)
