@@ -57,7 +57,8 @@ namespace PrinoVex.Web.Common
 
                 if (handlers == null || handlers.Count == 0) { return; }
 
-                // One message is shared by all handlers, so PublishedAt is the same for each of them.
+                // One message is shared by all handlers, so PublishedAt is the same for each of
+                // them.
                 var @event = new EventMessage<T>(EventName, EventPayload, Origin);
 
                 foreach (var handler in handlers.Select(item => item as Action<EventMessage<T>>))
