@@ -177,21 +177,20 @@ namespace PrinoVex.Web.Google
                 }
                 if (ret.ItemDateTime == DateTime.MinValue && item.Start.DateTimeRaw != null)
                 {
-                    string x = item.Start.DateTimeRaw;
+                    string RawStart = item.Start.DateTimeRaw;
                     // Keeps the text up to 8 characters after 'T', which is the time as hh:mm:ss.
                     // For "2020-01-02T10:30:00+01:00" this gives "2020-01-02T10:30:00", so the
                     // offset is dropped. If there is no 'T', IndexOf gives -1 and only the first 8
                     // characters are kept.
-                    x = x.Substring(0, x.IndexOf('T') + 9);
+                    RawStart = RawStart.Substring(0, RawStart.IndexOf('T') + 9);
                     // Replaces the 'T' with a space before Convert.ToDateTime parses the string.
-                    x = x.Replace('T', ' ');
-                    ret.ItemDateTime = Convert.ToDateTime(x);
+                    RawStart = RawStart.Replace('T', ' ');
+                    ret.ItemDateTime = Convert.ToDateTime(RawStart);
                 }
                 if (ret.ItemDateTime == DateTime.MinValue && item.Start.Date != null)
                 {
                     // This is an all-day event. The date-only string becomes midnight of that day.
-                    var date = Convert.ToDateTime(item.Start.Date);
-                    ret.ItemDateTime = date;
+                    ret.ItemDateTime = Convert.ToDateTime(item.Start.Date);
                 }
                 ret.ItemName = item.Summary;
                 return ret;
@@ -274,7 +273,7 @@ namespace PrinoVex.Web.Google
                     // Fallbacks for failed imports. They are chosen by the exact wrapper message
                     // "APIInvokeFailed" and the inner exception's message, so a change in message
                     // wording turns them off.
-                    if (ex.Message == "APIInvokeFailed")
+                    if (ex.Message == ErrorCode.APIInvokeFailed.ToString())
                     {
                         if (ex.InnerException?.Message == ConflictEventErrorMessage)
                         {
@@ -284,7 +283,7 @@ namespace PrinoVex.Web.Google
                             createdCalendarevent = InsertEvent(item, Item.ParentItemID);
                         }
                     }
-                    if (ex.Message == "APIInvokeFailed")
+                    if (ex.Message == ErrorCode.APIInvokeFailed.ToString())
                     {
                         if (ex.InnerException?.Message == "Parameter \"calendarId\" is missing")
                         {
@@ -292,7 +291,7 @@ namespace PrinoVex.Web.Google
                             createdCalendarevent = ImportEvent(item, Item.ParentItemID);
                         }
                     }
-                    if (ex.Message == "APIInvokeFailed" && ex.InnerException != null && ex.InnerException.Message != null && ex.InnerException.Message.Contains("The owner of the calendar must either be the organizer or an attendee of an event that is imported"))
+                    if (ex.Message == ErrorCode.APIInvokeFailed.ToString() && ex.InnerException != null && ex.InnerException.Message != null && ex.InnerException.Message.Contains("The owner of the calendar must either be the organizer or an attendee of an event that is imported"))
                     {
                         if (item.Organizer != null && item.Organizer.Email != null)
                         {
@@ -451,10 +450,10 @@ namespace PrinoVex.Web.Google
         {
             FolderItem ret = null;
             Calendar newCalendar = null;
-            CalendarListEntry CalendarItem = null;
+            CalendarListEntry SourceCalendarEntry = null;
             try
             {
-                CalendarItem = (CalendarListEntry)Item.Item;
+                SourceCalendarEntry = (CalendarListEntry)Item.Item;
 
 
                 // An empty cache is treated as not loaded. If the account has no owned calendars,
@@ -467,8 +466,7 @@ namespace PrinoVex.Web.Google
                     var Iterator = ReadFolder(new ProviderQuery { PageSize = 500 });
                     do
                     {
-                        var bckList = Iterator.GetPageData();
-                        DestinationCalendarsList.AddRange(bckList.Select(c => c.Item).OfType<CalendarListEntry>());
+                        DestinationCalendarsList.AddRange(Iterator.GetPageData().Select(c => c.Item).OfType<CalendarListEntry>());
                     } while (Iterator.HasNextPage());
                 }
 
@@ -477,7 +475,7 @@ namespace PrinoVex.Web.Google
                     // A source primary calendar is mapped to the existing destination primary
                     // calendar and is not created again. The copy takes its Id, so no insert
                     // happens.
-                    if (CalendarItem.Primary.HasValue && CalendarItem.Primary.Value == true)
+                    if (SourceCalendarEntry.Primary.HasValue && SourceCalendarEntry.Primary.Value == true)
 
                     {
                         var primaryItem = DestinationCalendarsList.Where(c => c.Primary == true).FirstOrDefault();
@@ -502,11 +500,11 @@ namespace PrinoVex.Web.Google
                 {
                     newCalendar = new Calendar()
                     {
-                        ConferenceProperties = CalendarItem.ConferenceProperties,
-                        Description = CalendarItem.Description,
-                        Location = CalendarItem.Location,
-                        Summary = CalendarItem.Summary,
-                        TimeZone = CalendarItem.TimeZone,
+                        ConferenceProperties = SourceCalendarEntry.ConferenceProperties,
+                        Description = SourceCalendarEntry.Description,
+                        Location = SourceCalendarEntry.Location,
+                        Summary = SourceCalendarEntry.Summary,
+                        TimeZone = SourceCalendarEntry.TimeZone,
 
                     };
                     // Any calendar that is not primary, or a primary calendar when the destination
@@ -520,7 +518,7 @@ namespace PrinoVex.Web.Google
                     {
                         // Applies the source list-entry settings to the destination calendar. A
                         // failure here is recorded as a warning and does not fail the write.
-                        GoogleHelper.InvokeApiCall(() => CalendarService.CalendarList.Update(CalendarItem, newCalendar.Id).Execute(), this);
+                        GoogleHelper.InvokeApiCall(() => CalendarService.CalendarList.Update(SourceCalendarEntry, newCalendar.Id).Execute(), this);
                     }
                     catch (Exception ex)
                     {

@@ -119,7 +119,7 @@ namespace PrinoVex.Web.Google
             int wait = retryCount * 2 * InitialWaitTime + new Random().Next(0, 1000);
 
             //default 
-            ErrorCode etYPE = default(ErrorCode);
+            ErrorCode ErrorType = default(ErrorCode);
 
             Int32 HTTPErrorCode;
             try
@@ -139,7 +139,7 @@ namespace PrinoVex.Web.Google
                 switch (HTTPErrorCode)
                 {
                     case (int)HttpStatusCode.BadRequest:
-                        etYPE = ErrorCode.BadRequest_Code10002;
+                        ErrorType = ErrorCode.BadRequest_Code10002;
 
                         // Only a 400 whose message contains "failedPrecondition" is retried; every
                         // other 400 ends the loop.
@@ -161,13 +161,13 @@ namespace PrinoVex.Web.Google
                         }
                         else
                         {
-                            etYPE = ErrorCode.AccessRestricted_Code10019;
+                            ErrorType = ErrorCode.AccessRestricted_Code10019;
                             DoRetry = false;
                         }
                         break;
 
                     case (int)HttpStatusCode.PaymentRequired:
-                        etYPE = ErrorCode.UserRateLimitExceeded_Code10020;
+                        ErrorType = ErrorCode.UserRateLimitExceeded_Code10020;
                         DoRetry = false;
                         break;
 
@@ -176,46 +176,46 @@ namespace PrinoVex.Web.Google
                         // context it keeps its default value, and the call always sleeps and
                         // retries.
                         if ("EmailProvider" == GetContextType(ContextObject))
-                            etYPE = ErrorCode.RelativeDirectoryMissing_10005;
+                            ErrorType = ErrorCode.RelativeDirectoryMissing_10005;
                         if ("CalendarProvider" == GetContextType(ContextObject))
-                            etYPE = ErrorCode.DomainQuotaLimitExceeded_Code10015;
+                            ErrorType = ErrorCode.DomainQuotaLimitExceeded_Code10015;
 
                         DoRetry = true;
                         Thread.Sleep(wait);
                         break;
 
                     case (int)HttpStatusCode.RequestTimeout:
-                        etYPE = ErrorCode.SSLHandshakeError_Code10021;
+                        ErrorType = ErrorCode.SSLHandshakeError_Code10021;
                         DoRetry = true;
                         break;
 
                     case (int)HttpStatusCode.Conflict:
-                        etYPE = ErrorCode.MayBluckListed_Code10028;
+                        ErrorType = ErrorCode.MayBluckListed_Code10028;
                         DoRetry = false;
                         break;
 
                     case (int)HttpStatusCode.Gone:
-                        etYPE = ErrorCode.BackendErrorBadGateway_Code10017;
+                        ErrorType = ErrorCode.BackendErrorBadGateway_Code10017;
                         DoRetry = true;
                         break;
 
                     case (int)HttpStatusCode.BadGateway:
-                        etYPE = ErrorCode.ProxyError_Code10022;
+                        ErrorType = ErrorCode.ProxyError_Code10022;
                         DoRetry = false;
                         break;
 
                     case (int)HttpStatusCode.ServiceUnavailable:
-                        etYPE = ErrorCode.ServiceUnavailable_Code10023;
+                        ErrorType = ErrorCode.ServiceUnavailable_Code10023;
                         DoRetry = true;
                         break;
 
                     case (int)HttpStatusCode.GatewayTimeout:
-                        etYPE = ErrorCode.GatewayTimeout_Code10024;
+                        ErrorType = ErrorCode.GatewayTimeout_Code10024;
                         DoRetry = true;
                         break;
 
                     case (int)HttpStatusCode.NotFound:
-                        etYPE = ErrorCode.CriticalException_Code10012;
+                        ErrorType = ErrorCode.CriticalException_Code10012;
                         // Only the calendar context sleeps before retrying a 404; other contexts
                         // retry at once.
                         if ("CalendarProvider" == GetContextType(ContextObject))
@@ -226,29 +226,29 @@ namespace PrinoVex.Web.Google
                         break;
 
                     case (int)HttpStatusCode.InternalServerError:
-                        etYPE = ErrorCode.RemoteServerIsDown_Code10014;
+                        ErrorType = ErrorCode.RemoteServerIsDown_Code10014;
                         Thread.Sleep(wait);
                         DoRetry = true;
                         break;
 
                     case (int)HttpStatusCode.PreconditionFailed:
-                        etYPE = ErrorCode.ServiceNotAccessable_Code10018;
+                        ErrorType = ErrorCode.ServiceNotAccessable_Code10018;
                         DoRetry = true;
                         break;
 
                     case (int)HttpStatusCode.RequestEntityTooLarge:
-                        etYPE = ErrorCode.AttachmentSizeisToolarge_Code10034;
+                        ErrorType = ErrorCode.AttachmentSizeisToolarge_Code10034;
                         DoRetry = false;
                         break;
 
 
                     default:
-                        etYPE = ErrorCode.UnhandledException_Code50000;
+                        ErrorType = ErrorCode.UnhandledException_Code50000;
                         DoRetry = false;
                         break;
 
                 }
-                Error e = new Error(etYPE, exception);
+                Error e = new Error(ErrorType, exception);
                 e.HTTPErrorCode = HTTPErrorCode;
                 return e;
             }
@@ -270,11 +270,9 @@ namespace PrinoVex.Web.Google
             bool DoRetry = false;
             Error ErrorObj = null;
 
-            //Unique ID generation
-            var uid = Guid.NewGuid();
             // The first four bytes of a new GUID give a short ID that ties together the start and
             // end log lines of one call.
-            UInt32 RequestID = BitConverter.ToUInt32(uid.ToByteArray(), 0);
+            UInt32 RequestID = BitConverter.ToUInt32(Guid.NewGuid().ToByteArray(), 0);
             #endregion
 
             //call the API with a retry mechanism. 
