@@ -28,7 +28,6 @@ namespace PrinoVex.Web.Google {
                 Contact Sourcecontact = null;
                 byte[] PhotoBytes = null;
 
-                PhotoBytes = null;
                 string ContactID = ProviderSelect.ItemID;
                 if (!ContactID.Contains("https")) {
                     // Ids not already containing "https" get an "s" appended to the text before
@@ -246,7 +245,7 @@ namespace PrinoVex.Web.Google {
                             ParentItemID = "ROOT",
                         }).ToList();
 
-                    }, this); ;
+                    }, this);
                     // Same offset paging as contacts: start index moves forward by the page count.
                     FolderQueryObj.StartIndex = FolderQueryObj.StartIndex + ToReturnFolderItemList.Count();
                     if (objContactsFeed.Entries.Count() <= 0) {
@@ -280,7 +279,7 @@ namespace PrinoVex.Web.Google {
                         StartIndex = StartIndex
                     };
                     // Always true when construction succeeds.
-                    return FolderQueryObj != null ? true : false;
+                    return FolderQueryObj != null;
                 } catch (Exception ex) {
                     throw new ProviderException("Error Initialize contact provider", new Error(ErrorCode.Generic_Error_Code, ex));
                 }
@@ -353,9 +352,9 @@ namespace PrinoVex.Web.Google {
         public void PrepareContactsRequest() {
 
             RequestSettings rs = null;
-            // The token is fetched synchronously by blocking on Result; the token read on the next
-            // line depends on this request having finished.
-            var token = ((ServiceAccountCredential)Authenticator.Credential).RequestAccessTokenAsync(CancellationToken.None).Result;
+            // The token is fetched synchronously by waiting on the request; the token read on the
+            // next line depends on this request having finished.
+            ((ServiceAccountCredential)Authenticator.Credential).RequestAccessTokenAsync(CancellationToken.None).Wait();
             // Prepare a RequestSettings object
             rs = new RequestSettings(Authenticator.AuthenticationConfig.ApplicationName, ((ServiceAccountCredential)(Authenticator.Credential)).Token.AccessToken);
 

@@ -268,9 +268,9 @@ namespace PrinoVex.Web.Google
                 // The user is marked as existing only once the directory lookup succeeds; if it
                 // fails, the catch turns that into a ProviderException instead.
                 UserMetaDataObj.SetIsUserExist(true);
-                // A null Suspended flag makes the user inactive, because the outer
-                // GetValueOrDefault yields false; Suspended true also gives inactive.
-                UserMetaDataObj.SetIsActive((UserObj.Suspended == null ? (bool?)null : !UserObj.Suspended.GetValueOrDefault()).GetValueOrDefault());
+                // Only Suspended false makes the user active; a null Suspended flag, like true,
+                // gives inactive.
+                UserMetaDataObj.SetIsActive(UserObj.Suspended == false);
                 UserMetaDataObj.SetUserAppMetaData(AppMetaDataObj);
 
                 // Each workload is probed only when selected, so unselected apps leave their entry
