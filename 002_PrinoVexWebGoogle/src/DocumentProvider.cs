@@ -255,7 +255,7 @@ namespace PrinoVex.Web.Google
                     WebContentLink = destinationDocument.WebContentLink,
                     ParentItemID = destinationDocument.Parents?[0],
                     ItemName = destinationDocument.Name,
-                    IsEOF = (Item.IsPartialData) ? false : true,
+                    IsEOF = !Item.IsPartialData,
                     Path = Item.Path,
                     ItemDateTime = Item.ItemDateTime,
                     ItemCreatedDateTime = Item.ItemCreatedDateTime
@@ -267,7 +267,7 @@ namespace PrinoVex.Web.Google
                 // after the create call.
                 if (Item.IsPartialData)
                 {
-                    string RequestUri = GoogleHelper.CreateChunkURL(@"https://www.googleapis.com/upload/drive/v3/files/{0}?uploadType=resumable", destinationDocument.Id);
+                    string RequestUri = GoogleHelper.CreateChunkURL(GoogleConstant.UPLOAD_URL, destinationDocument.Id);
                     if (!string.IsNullOrEmpty(destinationDocument.DriveId))
                     {
                         RequestUri += "&supportsAllDrives=true";
@@ -311,7 +311,7 @@ namespace PrinoVex.Web.Google
             }
             catch (Exception e)
             {
-                return new Error(PrinoVex.Web.Common.ErrorCode.GeneralError, new ProviderException("Error updating document permissions", new Error(PrinoVex.Web.Common.ErrorCode.GeneralError, e)));
+                return new Error(ErrorCode.GeneralError, new ProviderException("Error updating document permissions", new Error(ErrorCode.GeneralError, e)));
             }
             return null;
         }
@@ -379,7 +379,7 @@ namespace PrinoVex.Web.Google
             }
             catch (Exception ex)
             {
-                Errorlist.Add(new Error(PrinoVex.Web.Common.ErrorCode.GeneralError, new ProviderException("Error ManageRemovePermission document permission", new Error(PrinoVex.Web.Common.ErrorCode.GeneralError, ex))));
+                Errorlist.Add(new Error(ErrorCode.GeneralError, new ProviderException("Error ManageRemovePermission document permission", new Error(ErrorCode.GeneralError, ex))));
             }
         }
 
@@ -450,7 +450,7 @@ namespace PrinoVex.Web.Google
             }
             catch (Exception ex)
             {
-                Errorlist.Add(new Error(PrinoVex.Web.Common.ErrorCode.GeneralError, new ProviderException("Error ManageAddPermissions document permission", new Error(PrinoVex.Web.Common.ErrorCode.GeneralError, ex))));
+                Errorlist.Add(new Error(ErrorCode.GeneralError, new ProviderException("Error ManageAddPermissions document permission", new Error(ErrorCode.GeneralError, ex))));
             }
         }
 
@@ -481,7 +481,7 @@ namespace PrinoVex.Web.Google
             }
             catch (Exception e)
             {
-                return new Error(PrinoVex.Web.Common.ErrorCode.GeneralError, new ProviderException("Error Adding document permissions", new Error(PrinoVex.Web.Common.ErrorCode.GeneralError, e)));
+                return new Error(ErrorCode.GeneralError, new ProviderException("Error Adding document permissions", new Error(ErrorCode.GeneralError, e)));
             }
         }
 
@@ -499,7 +499,7 @@ namespace PrinoVex.Web.Google
             }
             catch (Exception e)
             {
-                return new Error(PrinoVex.Web.Common.ErrorCode.GeneralError, new ProviderException("Error getting user page data", new Error(PrinoVex.Web.Common.ErrorCode.GeneralError, e)));
+                return new Error(ErrorCode.GeneralError, new ProviderException("Error getting user page data", new Error(ErrorCode.GeneralError, e)));
             }
             return null;
         }
@@ -528,8 +528,8 @@ namespace PrinoVex.Web.Google
                         {
                             HttpWebRequest http_Request = null;
                             http_Request = (HttpWebRequest)System.Net.HttpWebRequest.Create(p_RequestUri);
-                            http_Request.Headers["Authorization"] = "Bearer " + this.Authenticator.Token;
-                            http_Request.Method = "PATCH";
+                            http_Request.Headers["Authorization"] = GoogleConstant.AUTHENTICATOR_TYPE + this.Authenticator.Token;
+                            http_Request.Method = GoogleConstant.PATCH;
                             // The request stream is opened and closed empty so the PATCH goes out
                             // with a zero-length body.
                             using (var stream = http_Request.GetRequestStream())
@@ -579,8 +579,8 @@ namespace PrinoVex.Web.Google
             {
                 HttpWebRequest httpRequest = null;
                 httpRequest = (HttpWebRequest)System.Net.HttpWebRequest.Create(p_RequestUri);
-                httpRequest.Headers["Authorization"] = "Bearer " + this.Authenticator.Token;
-                httpRequest.Method = "PATCH";
+                httpRequest.Headers["Authorization"] = GoogleConstant.AUTHENTICATOR_TYPE + this.Authenticator.Token;
+                httpRequest.Method = GoogleConstant.PATCH;
                 using (var stream = GoogleHelper.InvokeApiCall(() =>
                 {
                     return httpRequest.GetRequestStream();
@@ -635,7 +635,7 @@ namespace PrinoVex.Web.Google
                     // ContentType carries comma-separated key=value options. A
                     // "SupportsAllDrives=true" entry turns on shared-drive lookup.
                     getRequest.SupportsAllDrives = ProviderSelect.ContentType?.Split(',').Where(Content => Content.Contains("SupportsAllDrives="))
-                        .Select(s => Convert.ToBoolean(s.Split('=')[1])).FirstOrDefault(); ;
+                        .Select(s => Convert.ToBoolean(s.Split('=')[1])).FirstOrDefault();
                 }
                 sourceFile = GoogleHelper.InvokeApiCall(() =>
                 {
@@ -648,7 +648,7 @@ namespace PrinoVex.Web.Google
                         ItemID = sourceFile.Id,
                         FolderType = FolderType.Document,
                         IsPartialData = false,
-                        IsSharedDriveItem = (sourceFile.DriveId != null) ? true : false,
+                        IsSharedDriveItem = sourceFile.DriveId != null,
                         ItemCreatedDateTime = sourceFile.CreatedTime ?? DateTime.MinValue,
                         ItemDateTime = sourceFile.ModifiedTime ?? DateTime.MinValue,
                         ParentItemID = sourceFile.Parents?[0],
@@ -1001,7 +1001,6 @@ namespace PrinoVex.Web.Google
                     }
 
                     this.f_FileResourceListRequest.Q = Query;
-                    this.f_FileResourceListRequest.Q = Query;
 
                     // Sorting - Sort by recency (determined by last modified date or last viewed by me date).
                     this.f_FileResourceListRequest.OrderBy = "recency";
@@ -1047,7 +1046,7 @@ namespace PrinoVex.Web.Google
             }
             catch (Exception e)
             {
-                Errorobj = new Error(PrinoVex.Web.Common.ErrorCode.GeneralError, new ProviderException("Error SetDateTimeToFile", new Error(PrinoVex.Web.Common.ErrorCode.GeneralError, e)));
+                Errorobj = new Error(ErrorCode.GeneralError, new ProviderException("Error SetDateTimeToFile", new Error(ErrorCode.GeneralError, e)));
                 retDestDoc = null;
             }
             return retDestDoc;
@@ -1157,7 +1156,7 @@ namespace PrinoVex.Web.Google
                         {
                             rangeTo = ChunkData.FileSize - 1;
                         }
-                        var f_URL = GoogleHelper.CreateChunkURL(@"https://www.googleapis.com/drive/v3/files/{0}?alt=media", DocumentItem.ItemID);
+                        var f_URL = GoogleHelper.CreateChunkURL(GoogleConstant.DOWNLOAD_URL, DocumentItem.ItemID);
                         webResponse = GoogleHelper.InvokeApiCall(() =>
                         {
                             webRequest = GoogleHelper.CreateHttpWebRequestObj(f_URL, false);
@@ -1361,7 +1360,7 @@ namespace PrinoVex.Web.Google
                 // If the upload limit error arrives as a ProviderException, the chunk is reported
                 // as done so migration goes on. Every other ProviderException returns false
                 // without being rethrown.
-                if ((ErrorCode)lex.Error.ErrorCode == ErrorCode.ProviderMaximumUploadLimitError)
+                if (lex.Error.ErrorCode == ErrorCode.ProviderMaximumUploadLimitError)
                 {
                     returnValue = true;
                     return returnValue;
@@ -1388,7 +1387,7 @@ namespace PrinoVex.Web.Google
             try
             {
                 httpRequest = GoogleHelper.CreateHttpWebRequestObj(DocumentItem.ChunkUploadURL, true);
-                httpRequest.Method = "PATCH";
+                httpRequest.Method = GoogleConstant.PATCH;
                 httpRequest.ContentLength = fileData.Length;
                 httpRequest.SendChunked = true;
                 // The Content-Range header uses inclusive offsets plus the total size. For
